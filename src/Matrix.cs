@@ -78,16 +78,19 @@ public class Matrix
 
 		try
 		{
-			// On a failed connect the socket stays assigned, so later calls see a non-null socket
-			// and report CONNECTION_ACTIVE instead of NOT_CONNECTED.
 			this.sock.Connect(remoteEP);
 		}
 		catch (Exception)
 		{
+			this.disconnect();
 			return Error.CONNECT_FAILED;
 		}
 
-		return Error.OK;
+		Error error = this.verify();
+		if (error != Error.OK)
+			this.disconnect();
+
+		return error;
 	}
 
 	public Matrix.Error connect(string ip)
@@ -124,8 +127,7 @@ public class Matrix
 	}
 
 	/// <summary>
-	/// Not called by any method shown. It requires an established connection and checks the device
-	/// identity.
+	/// Called by connect. It requires an established connection and checks the device identity.
 	/// </summary>
 	Error verify()
 	{

@@ -85,4 +85,20 @@ public class MatrixTests
 		matrix.disconnect();
 		Assert.Equal(Matrix.Error.NOT_CONNECTED, matrix.crosspoint_clear());
 	}
+
+	[Fact]
+	public void FailedConnectCanBeRetried()
+	{
+		Assert.Equal(Matrix.Error.CONNECT_FAILED, matrix.connect("127.0.0.3"));
+		Assert.Equal(Matrix.Error.OK, Connect());
+	}
+
+	[Fact]
+	public void OtherDeviceIsRefused()
+	{
+		string idn = null;
+		new MatrixDevice("127.0.0.2", "Other Device");
+		Assert.Equal(Matrix.Error.INVALID_DEVICE, matrix.connect("127.0.0.2"));
+		Assert.Equal(Matrix.Error.NOT_CONNECTED, matrix.get_idn(ref idn));
+	}
 }
