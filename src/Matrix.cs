@@ -385,9 +385,8 @@ public class Matrix
 		if ((error = this.get_answer(ref str_answer)) != Error.OK)
 			return error;
 
-		// Only a one-character reply is accepted, so the pin state returns as a single raw
-		// character.
-		if (str_answer.Length != 1)
+		// The pin state returns as the device's hex reply, one or more characters, e.g. "FF".
+		if (str_answer.Length == 0)
 			return Error.INVALID_ANSWER;
 
 		bits = str_answer;

@@ -68,20 +68,20 @@ public class MatrixTests
 		Assert.Equal(Matrix.Error.OK, matrix.matrix_pins_set(10));
 		Assert.Equal(Matrix.Error.OK, matrix.matrix_pins_get(ref bits));
 		Assert.Equal("A", bits);
+		matrix.matrix_pins_set(255);
+		Assert.Equal(Matrix.Error.OK, matrix.matrix_pins_get(ref bits));
+		Assert.Equal("FF", bits);
 	}
 
 	[Fact]
 	public void ErrorPaths()
 	{
 		bool on = false;
-		string bits = null;
 		Assert.Equal(Matrix.Error.INVALID_IP, matrix.connect("no.such.address"));
 		Connect();
 		Assert.Equal(Matrix.Error.CONNECTION_ACTIVE, Connect());
 		Assert.Equal(Matrix.Error.INVALID_ARGUMENT, matrix.crosspoint_set(-1, 0, true));
 		Assert.Equal(Matrix.Error.INVALID_ARGUMENT, matrix.crosspoint_get(0, -1, ref on));
-		Assert.Equal(Matrix.Error.OK, matrix.matrix_pins_set(255));
-		Assert.Equal(Matrix.Error.INVALID_ANSWER, matrix.matrix_pins_get(ref bits));
 		matrix.disconnect();
 		Assert.Equal(Matrix.Error.NOT_CONNECTED, matrix.crosspoint_clear());
 	}
