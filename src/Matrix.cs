@@ -47,14 +47,12 @@ public class Matrix
 
 	byte[] StringToByteArray(string str)
 	{
-		var enc = new System.Text.ASCIIEncoding();
-		return enc.GetBytes(str);
+		return new ASCIIEncoding().GetBytes(str);
 	}
 
 	string ByteArrayToString(byte[] arr) 
 	{
-		var enc = new System.Text.ASCIIEncoding();
-		return enc.GetString(arr);
+		return new ASCIIEncoding().GetString(arr);
 	}
 
 	public Matrix.Error connect(IPAddress ip)
